@@ -11,6 +11,11 @@ using Clip.Ai;
 
 public static partial class SelfTestAll
 {
+    /// What the program showed, opened and will save to while Prompt.Testing is on (Prompt and Dialogs record here).
+    internal static readonly List<string> Texts = new(), Shell = new();
+    internal static string? _nextSave;
+    internal static string _dir = "";
+
     // ----- 12: updates --------------------------------------------------
 
     static async Task<(bool ok, string info)> UpdateTrust()

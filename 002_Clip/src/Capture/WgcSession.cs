@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Vortice.Direct3D;
