@@ -73,7 +73,7 @@ public sealed class CaptureService : IDisposable
     }
 
     /// Every page of a PDF becomes a capture; the first one opens in the editor.
-    public async Task<int> ImportPdfAsync(string path, string app)
+    public async Task<int> ImportPdfAsync(string path, string app = "pdf")
     {
         var pages = await Clip.Setup.PrinterCapture.RenderPdfAsync(path, 150, 200, 0);
         for (int i = 0; i < pages.Count; i++)
@@ -431,6 +431,22 @@ public sealed class CaptureService : IDisposable
                     break;
                 case CaptureMode.Capture:
                     await RunSetupCoreAsync(AiSettings.Load().Capture);
+                    break;
+                case CaptureMode.AreaInspect:
+                    // The text UI Automation knows inside an area, read while the windows are still as they were.
+                    var fi = await FreezeAsync(0);
+                    string found = "";
+                    try
+                    {
+                        if (Select(fi, "Select the area whose text to copy · Esc = cancel") is not { } pick) break;
+                        var box = new Rect(pick.Rect.X, pick.Rect.Y, pick.Rect.Width, pick.Rect.Height);
+                        var els = await UiElements.CollectAsync(ScreenCapture.EnumerateWindows().Where(x => x.Bounds.IntersectsWith(box)).Select(x => x.Handle).ToList(), 4000, 1500);
+                        found = string.Join(Environment.NewLine, els.Where(e => box.Contains(e.Bounds) && !string.IsNullOrWhiteSpace(e.Name))
+                            .OrderBy(e => (int)(e.Bounds.Y / 12)).ThenBy(e => e.Bounds.X).Select(e => e.Name.Trim()).Distinct());
+                    }
+                    finally { Restore(fi); }
+                    if (found.Length == 0) Toast.Show("No text found in that area.");
+                    else Toast.Show(SafeClipboard.SetText(found) ? "Copied the text in that area — paste anywhere with Ctrl+V." : "Couldn't reach the clipboard (another app is using it) — try again in a moment.");
                     break;
             }
         }

@@ -19,12 +19,13 @@ public static partial class SelfTestAll
     {
         _dir = dir;
         Directory.CreateDirectory(dir);
-        var library = new ClipLibrary();
-        var video = new Video.VideoWindow(library) { Owner = MainWindow.Current };
-        var ed1 = new EditorWindow(Open(dir + "\\in.png"));
+        Prepare(dir);
+        var library = svc.Library;
+        var video = new Video.VideoWindow(Path.Combine(dir, "none.mp4"), library, _ => { }) { Owner = Application.Current.MainWindow };
+        var ed1 = svc.OpenEditor(Open(dir + "\\in.png"));
         var doc = (ClipDocument)ed1.DataContext;
         var s = ed1.Surface;
-        Library.LibraryWindow lib = null!;
+        LibraryWindow lib = null!;
 
         // 1. every tool: draws one shape without error, and selecting + dragging behaves
         Func<(bool ok, string notes)> checkTools = () =>
@@ -358,9 +359,10 @@ public static partial class SelfTestAll
             await checkShare(),
             await checkClose(),
         };
-        lib = new Library.LibraryWindow(library);
+        lib = new LibraryWindow(svc);
         results.Add(checkFilters());
         results.Add(await checkAsk());
+        results.AddRange(await MoreChecks(doc));
         return (results.All(x => x.ok), string.Join("; ", results.Select(x => x.notes)));
     }
 }

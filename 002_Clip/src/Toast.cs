@@ -61,7 +61,7 @@ public sealed class Toast : Window
     // (DWM affinity) so a recording toast never shows up in a screenshot, while staying
     // visible on screen. Escape calls onEscape.
     [DllImport("user32.dll")] static extern short GetAsyncKeyState(int key);
-    public static Toast ShowPersistent(string text, Action onEscape, bool excludeFromCapture = false)
+    public static Toast ShowPersistent(string text, Action? onEscape, bool excludeFromCapture = false)
     {
         var t = new Toast(text);
         if (excludeFromCapture) t.SourceInitialized += (_, _) => SetWindowDisplayAffinity(

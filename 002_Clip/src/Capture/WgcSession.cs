@@ -190,5 +190,41 @@ public sealed partial class WgcSession : IDisposable
     private static extern int CreateDirect3D11DeviceFromDXGIDevice(nint dxgiDevice, out nint graphicsDevice);
 
     [DllImport("user32.dll")] private static extern nint MonitorFromWindow(nint hwnd, uint flags);
+
+    // Neither interop interface is in the SDK projection: they are called through their vtables.
+    // IGraphicsCaptureItemInterop: IUnknown (0-2), CreateForWindow (3), CreateForMonitor (4).
+    // IDirect3DDxgiInterfaceAccess: IUnknown (0-2), GetInterface (3).
+    private static unsafe GraphicsCaptureItem CreateItem(nint handle, bool isWindow)
+    {
+        var factory = ActivationFactory.Get("Windows.Graphics.Capture.GraphicsCaptureItem");
+        var iidInterop = IID_IGraphicsCaptureItemInterop;
+        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(factory.ThisPtr, in iidInterop, out var interop));
+        try
+        {
+            var create = (delegate* unmanaged[Stdcall]<nint, nint, Guid*, nint*, int>)(*(nint**)interop)[isWindow ? 3 : 4];
+            var iid = IID_IGraphicsCaptureItem;
+            nint raw;
+            Marshal.ThrowExceptionForHR(create(interop, handle, &iid, &raw));
+            try { return GraphicsCaptureItem.FromAbi(raw); }
+            finally { Marshal.Release(raw); }
+        }
+        finally { Marshal.Release(interop); }
+    }
+
+    /// <summary>The D3D11 texture behind a WinRT surface; the caller owns (disposes) it.</summary>
+    private static unsafe ID3D11Texture2D TextureOf(IDirect3DSurface surface)
+    {
+        var iidAccess = IID_IDirect3DDxgiInterfaceAccess;
+        Marshal.ThrowExceptionForHR(Marshal.QueryInterface(((IWinRTObject)surface).NativeObject.ThisPtr, in iidAccess, out var access));
+        try
+        {
+            var get = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)(*(nint**)access)[3];
+            var iid = IID_ID3D11Texture2D;
+            nint tex;
+            Marshal.ThrowExceptionForHR(get(access, &iid, &tex));
+            return new ID3D11Texture2D(tex);
+        }
+        finally { Marshal.Release(access); }
+    }
     #endregion
 }
