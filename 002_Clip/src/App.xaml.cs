@@ -14,9 +14,6 @@ public partial class App : Application
     /// The running service, for windows opened without one (Dialogs.Settings(owner)).
     internal static CaptureService? Service { get; private set; }
 
-    /// Held while Prap runs: a second start hands over to the first instead of adding a second tray icon.
-    static Mutex? _running;
-    static EventWaitHandle? _show;
     LibraryWindow? _library;
     CaptureWindow? _capture;
 
@@ -47,22 +44,11 @@ public partial class App : Application
             return;
         }
 
-        // A second start: the first one shows its library (unless this start was a quiet one) and this one ends.
-        _running = new Mutex(true, @"Local\Prap.Running", out var first);
-        _show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Prap.Show");
-        if (!first)
-        {
-            // An update restarts Prap as the old process ends: give it a moment to let go.
-            try { first = args.Contains("--background") && _running.WaitOne(5000); } catch (AbandonedMutexException) { first = true; }
-            if (!first) { if (!args.Contains("--background")) _show.Set(); Shutdown(0); return; }
-        }
-
         var service = Service = new CaptureService(new ClipLibrary());
         service.Gate = Setup.AccountWindow.EnsureAllowed;
         service.Updates = new Setup.AutoUpdater(service);
         service.ShowLibrary = () => Bring(_library ??= Forget(new LibraryWindow(service), () => _library = null));
         service.ShowCapture = () => Bring(_capture ??= Forget(new CaptureWindow(service), () => _capture = null));
-        ThreadPool.RegisterWaitForSingleObject(_show, (_, _) => Dispatcher.InvokeAsync(() => service.ShowLibrary?.Invoke()), null, -1, false);
 
         service.CreateTray();
         service.WatchLibraryFolder();
@@ -74,6 +60,10 @@ public partial class App : Application
         SystemEvents.SessionSwitch += (_, x) => { if (x.Reason == SessionSwitchReason.SessionUnlock) Dispatcher.InvokeAsync(service.Revive); };
         SystemEvents.PowerModeChanged += (_, x) => { if (x.Mode == PowerModes.Resume) Dispatcher.InvokeAsync(service.Revive); };
 
+        // A sign-in stays verified for 14 days through these checks with the account server; a staged update goes in at a quiet moment.
+        Every(TimeSpan.FromHours(6), () => _ = Setup.Account.RefreshAsync());
+        Every(TimeSpan.FromMinutes(5), () => service.Updates.ApplyIfIdle());
+
         if (args.Contains("--capture")) await service.RunSetupAsync(AiSettings.Load().Capture);
         else if (args.Contains("--show-bar")) service.ShowCapture();
         else if (!args.Contains("--background")) service.ShowLibrary();
@@ -84,6 +74,12 @@ public partial class App : Application
     {
         Service?.Dispose();
         base.OnExit(e);
+    }
+
+    static void Every(TimeSpan period, Action run)
+    {
+        run();
+        new System.Windows.Threading.DispatcherTimer(period, System.Windows.Threading.DispatcherPriority.Background, (_, _) => run(), Current.Dispatcher).Start();
     }
 
     static T Forget<T>(T w, Action closed) where T : Window { w.Closed += (_, _) => closed(); return w; }
