@@ -16,6 +16,8 @@ public partial class App : Application
 
     LibraryWindow? _library;
     CaptureWindow? _capture;
+    /// Held while Prap runs, so the wake task's --background start (Dialogs.SetStartup) leaves a running Prap alone.
+    static Mutex? _running;
 
     /// src/App.xaml builds as a page, so the entry point is written here.
     [STAThread]
@@ -44,6 +46,9 @@ public partial class App : Application
             return;
         }
 
+        _running = new Mutex(true, @"Local\Prap.Running", out var first);
+        if (!first && args.Contains("--background")) { Shutdown(0); return; }
+        AppPaths.PictureFormat = AiSettings.Load().PictureFormat == "jpg" ? "jpg" : "png";   // the saved file type, not only after a Settings save
         var service = Service = new CaptureService(new ClipLibrary());
         service.Gate = Setup.AccountWindow.EnsureAllowed;
         service.Updates = new Setup.AutoUpdater(service);
@@ -51,6 +56,7 @@ public partial class App : Application
         service.ShowCapture = () => Bring(_capture ??= Forget(new CaptureWindow(service), () => _capture = null));
 
         service.CreateTray();
+        if (service.HotkeyFailures.Count > 0) Toast.Show("These shortcuts are taken by another app: " + string.Join(", ", service.HotkeyFailures));
         service.WatchLibraryFolder();
         service.WatchPrinter();            // after WatchLibraryFolder, which drops the printer's watcher
         service.WatchFeedback();

@@ -171,7 +171,7 @@ public sealed class CaptureService : IDisposable
         {
             var u = AvailableUpdate = await Clip.Setup.Updater.CheckAsync();
             if (u == null)
-                { Toast.Show($"Prap {Clip.Setup.Installer.CurrentVersion.ToString(3)} is up to date."); return; }
+                { Toast.Show(Clip.Setup.Updater.LastProblem is { } why ? "Couldn't check for updates: " + why : $"Prap {Clip.Setup.Installer.CurrentVersion.ToString(3)} is up to date."); return; }
             if (u.IsRemove)
             {
                 if (Updates != null) await Updates.CheckAsync(null);
@@ -582,7 +582,7 @@ public sealed class CaptureService : IDisposable
         // hold becomes 3s.
         if (!s.HoldThreeSeconds) { s.HoldThreeSeconds = true; s.HoldOneSecond = true; if (s.HoldSeconds == 1) s.HoldSeconds = 3; s.Save(); }
         _hold.HoldMs = Math.Clamp(s.HoldSeconds, 1, 5) * 1000;
-        _hold.ExcludedApps = new HashSet<string>(s.HoldExcludedApps.Split(',', ';', ' ').Select(a => a.Trim()).Where(a => a.Length > 0)
+        _hold.ExcludedApps = new HashSet<string>(s.HoldExcludedApps.Split(',', ';', ' ', '\r', '\n').Select(a => a.Trim()).Where(a => a.Length > 0)
             .Select(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? a[..^4] : a), StringComparer.OrdinalIgnoreCase);
         // The last seconds of the screen, kept so they can be saved afterwards.
         ScreenMemory.Start(Math.Clamp(s.ScreenMemorySeconds, 3, 30));
@@ -591,7 +591,7 @@ public sealed class CaptureService : IDisposable
     internal async Task HoldCaptureAsync(System.Drawing.Point press, BitmapSource? frame)
     {
         if (_busy || !Allowed()) return;
-        _busy = true;
+        _busy = true; ScreenMemory.Paused = true;   // the selector and chooser are not part of the last seconds
         try
         {
             // The frame taken when the hold began, if it covers the whole screen.
@@ -639,7 +639,7 @@ public sealed class CaptureService : IDisposable
             }
         }
         catch (Exception ex) { Prompt.Error(null, ex.Message); }
-        finally { _busy = false; }
+        finally { _busy = false; ScreenMemory.Paused = false; }
     }
 
     internal Clip.Share.BugReport? LastBugReport { get; private set; }
@@ -821,7 +821,7 @@ public sealed class CaptureService : IDisposable
             case "Cloud":
                 // A capture saved into a synced folder appears on every device
                 // signed in to it.
-                var cloud = Clip.Share.CloudFolders.Detect().FirstOrDefault(f => o.Folder == null || f.Name == o.Folder);
+                var cloud = Clip.Share.CloudFolders.Detect().FirstOrDefault(f => o.Folder == null || f.Name == o.Folder || string.Equals(f.Path, o.Folder, StringComparison.OrdinalIgnoreCase));
                 if (cloud == null) { Toast.Show("No OneDrive / Dropbox / Google Drive folder found — saved to the library."); break; }
                 var cloudPath = Clip.Share.ShareService.SaveToCloud(flat, doc.DisplayTitle, cloud);
                 Toast.Show("Saved to " + cloud.Name + ": " + System.IO.Path.GetFileName(cloudPath));
@@ -969,7 +969,7 @@ public sealed class CaptureService : IDisposable
         if (sel == null) { Restore(f); return; }
         var abs = new Int32Rect(sel.Rect.X + f.Screen.X, sel.Rect.Y + f.Screen.Y, sel.Rect.Width, sel.Rect.Height);
         using var cts = new System.Threading.CancellationTokenSource();
-        var toast = Toast.ShowPersistent("Scrolling… press Esc to finish here", () => cts.Cancel());
+        var toast = Toast.ShowPersistent("Scrolling… press Esc to finish here", () => cts.Cancel(), true);
         BitmapSource? img = null;
         try { img = await ScrollingCapture.RunAsync(abs, new Progress<string>(s => toast.Text = s + "   (Esc = finish here)"), cts.Token, 80, 30000); }
         catch (OperationCanceledException) { }     // Esc = keep what was captured so far

@@ -16,7 +16,7 @@ public static class Dialogs
     public static Action<string>? WakeTaskHook { get; set; }
 
     public static void Settings(Window? owner, CaptureService? service = null) =>
-        new SettingsWindow(Visible(owner), service ?? App.Service).ShowDialog();
+        new SettingsWindow(Visible(owner), service ?? App.Service).ShowModal();
 
     public static string? Prompt(Window? owner, string title, string label, string initial)
     {

@@ -140,7 +140,7 @@ public partial class LibraryWindow : Window
         HeaderTitle.Text = string.IsNullOrEmpty(SearchBox.Text) ? _heading : "Search";
         Status.Text = items.Count == 1 ? "1 item" : $"{items.Count:N0} items" + (_app != null ? " from " + _app : "") + (_since != null ? $" since {_since:MMM d}" : "");
         if (AppFilters.Children.Count - 1 != Library.Apps().Count) RefreshApps();
-        if (PresetButtons.Children.Count != AiSettings.Load().Presets.Count) RefreshPresets();
+        RefreshPresets();   // an edited preset keeps the count: rebuild so each button runs the saved version
         if (SiteFilters.Children.Count - 1 != Library.Sites().Count || TagFilters.Children.Count - 1 != Library.Tags().Count) RefreshSitesAndTags();
     }
 
@@ -165,7 +165,7 @@ public partial class LibraryWindow : Window
             }
         }
         catch { t = null; }
-        return _thumbs[key] = t;
+        return t == null ? null : _thumbs[key] = t;   // a video's thumbnail may still be in the making: look again next time
     }
 
     private List<LibraryItem> SelectedItems => Items.SelectedItems.Cast<CardVm>().Select(c => c.Item).ToList();
@@ -528,7 +528,7 @@ public partial class LibraryWindow : Window
         if (sender is Button b && b.Tag is string tag) await _svc.Run(Enum.Parse<CaptureMode>(tag));
     }
 
-    private void Settings_Click(object sender, RoutedEventArgs e) => Dialogs.Settings(this, _svc);
+    private void Settings_Click(object sender, RoutedEventArgs e) { Dialogs.Settings(this, _svc); Refresh(); }
 
     private void Assistant_Click(object sender, RoutedEventArgs e)
     {
@@ -629,7 +629,7 @@ public partial class LibraryWindow : Window
             }
             catch { failed++; }
         }
-        _ = svc.EnsureMediaThumbsAsync();
+        await svc.EnsureMediaThumbsAsync();   // before the caller's Refresh, so the recordings show their first frame
         return (images, videos, failed);
     }
 

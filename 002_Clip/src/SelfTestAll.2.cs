@@ -515,7 +515,8 @@ public static partial class SelfTestAll
     static ContextMenu? _menu;
     static int _menuAt;
     /// Works down the menu from the item used last: clicks it, and moves on to the next item while the
-    /// wanted effect (done) doesn't show within ms. So repeated items (Export, once per format) are clicked again.
+    /// wanted effect (done) doesn't show in time (ms, but at least 2 s: an upload or a PDF takes longer). So repeated
+    /// items (Export, once per format) are clicked again.
     static async Task<bool> Settle(ContextMenu menu, Func<bool> done, int ms)
     {
         if (menu != _menu) { _menu = menu; _menuAt = 0; }
@@ -523,7 +524,7 @@ public static partial class SelfTestAll
         for (; _menuAt < items.Count; _menuAt++)
         {
             items[_menuAt].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            if (await Until<object>(() => done() ? true : null, ms) is not null) return true;
+            if (await Until<object>(() => done() ? true : null, Math.Max(ms, 2000)) is not null) return true;
         }
         return false;
     }

@@ -126,7 +126,7 @@ public sealed class RegionSelectWindow : Window
     void Snap(Point p)
     {
         _hover = _windows.FirstOrDefault(w => w.Bounds.Contains(p));
-        var el = _hover == null ? null : _o.Elements.Where(e => e.Window == _hover.Handle && e.Bounds.Contains(p) && e.Bounds != _hover.Bounds)
+        var el = _hover == null ? null : _o.Elements.Where(e => e.Window == _hover.Handle && e.Bounds.Contains(p) && !e.Bounds.Contains(_hover.Bounds))
             .MinBy(e => e.Bounds.Width * e.Bounds.Height);
         _current = el?.Bounds ?? _hover?.Bounds ?? new Rect(0, 0, _shot.PixelWidth, _shot.PixelHeight);
         _label.Text = el != null ? (el.Name.Length > 0 ? $"{el.Name} · {el.Role}" : el.Role) : _hover?.Title ?? "";

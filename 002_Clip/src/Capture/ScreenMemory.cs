@@ -20,6 +20,8 @@ public static class ScreenMemory
     public static bool Running => _timer != null;
     public static int Seconds { get; private set; }
     public static int Count { get { lock (Gate) return Kept.Count; } }
+    /// <summary>While true no frames are kept (Prap's own selector is on screen).</summary>
+    public static bool Paused { get; set; }
 
     public static void Start(int seconds)
     {
@@ -38,16 +40,15 @@ public static class ScreenMemory
         lock (Gate) { Kept.Clear(); _last = null; }
     }
 
-    /// <summary>The frames of the last `span`, oldest first.</summary>
+    /// <summary>The frames of the last `span` up to the newest kept one, oldest first.</summary>
     public static List<(DateTime Time, BitmapSource Image, Int32Rect Bounds)> Frames(TimeSpan span)
     {
-        var from = DateTime.Now - span;
-        lock (Gate) return Kept.Where(f => f.Time >= from).ToList();
+        lock (Gate) { var from = (Kept.Count > 0 ? Kept[^1].Time : DateTime.Now) - span; return Kept.Where(f => f.Time >= from).ToList(); }
     }
 
     static void Tick()
     {
-        if (Interlocked.Exchange(ref _busy, 1) == 1) return;               // a slow grab skips the next tick
+        if (Paused || Interlocked.Exchange(ref _busy, 1) == 1) return;     // a slow grab skips the next tick
         try
         {
             var p = System.Windows.Forms.Cursor.Position;

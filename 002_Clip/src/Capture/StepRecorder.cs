@@ -38,6 +38,7 @@ public sealed class StepRecorder : IDisposable
     public StepRecorder(nint barHandle)
     {
         _bar = barHandle;
+        SetWindowDisplayAffinity(barHandle, 0x11);                        // WDA_EXCLUDEFROMCAPTURE: the bar is not in the step pictures
         _proc = OnMouse;
         _hook = SetWindowsHookEx(14, _proc, GetModuleHandle(null), 0);   // WH_MOUSE_LL
     }
@@ -111,4 +112,5 @@ public sealed class StepRecorder : IDisposable
     [DllImport("user32.dll")] static extern bool GetCursorPos(out POINT p);
     [DllImport("user32.dll")] static extern nint WindowFromPoint(POINT p);
     [DllImport("user32.dll")] static extern nint GetAncestor(nint h, uint flags);
+    [DllImport("user32.dll")] static extern bool SetWindowDisplayAffinity(nint h, uint affinity);
 }

@@ -79,6 +79,9 @@ public sealed class EditorWindow : Window
         DataContext = doc; Title = doc.DisplayTitle;
         Width = 1280; Height = 840; MinWidth = 760; MinHeight = 480;
         Surface = new EditorSurface(doc) { Report = s => Status.Text = s };
+        // The "Brand" annotation theme of Settings starts new objects in the first brand colour.
+        if (AiSettings.Load() is { AnnotationTheme: "Brand", BrandColors: { } bc } && bc.Split(',', ';', ' ').FirstOrDefault(c => c.StartsWith('#')) is { } brand)
+            Surface.Style.Color = brand;
 
         // ── top bar: history, tools, layers | share, save ──
         _undo = IconButton("undo", "Undo", "Undo  (Ctrl+Z)", (_, _) => UndoCmdExecute());

@@ -25,7 +25,7 @@ public sealed class ClipMeta
     public string App { get; set; } = "";
     public string WindowTitle { get; set; } = "";
     public string? Url { get; set; }
-    public DateTime CapturedAt { get; set; }
+    public DateTime CapturedAt { get; set; } = DateTime.Now;   // imports, combines and video frames don't set it
     public List<string> Tags { get; set; } = new();
     public string? OcrText { get; set; }
     public List<OcrWord> OcrWords { get; set; } = new();

@@ -80,7 +80,8 @@ public sealed class RecorderBar : Window
         _time.Text = (format == RecordFormat.Gif ? "GIF " : "") + "00:00";
         _tick = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(format == RecordFormat.Gif ? 100 : 33) };
         _tick.Tick += (_, _) => Grab();
-        SourceInitialized += (_, _) => SetWindowDisplayAffinity(Hwnd(this), 0x11);     // never in its own recording
+        // Never in its own recording; its clicks leave the focus where it was (the presenter's stage keeps ← →).
+        SourceInitialized += (_, _) => { SetWindowDisplayAffinity(Hwnd(this), 0x11); SetWindowLong(Hwnd(this), -20, GetWindowLong(Hwnd(this), -20) | 0x08000000); };
         Loaded += (_, _) => { Place(); if (!cameraOnly) ShowOutline(); };
         // Closed from outside (the presenter's stage went away): keep what was recorded.
         Closing += (_, e) => { if (_closable) return; e.Cancel = true; _ = FinishAsync(_started); };
@@ -319,6 +320,8 @@ public sealed class RecorderBar : Window
     [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X, Y; }
     [StructLayout(LayoutKind.Sequential)] private struct CURSORINFO { public int cbSize, flags; public nint hCursor; public int x, y; }
     [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
+    [DllImport("user32.dll")] private static extern int GetWindowLong(nint hwnd, int index);
+    [DllImport("user32.dll")] private static extern int SetWindowLong(nint hwnd, int index, int value);
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
     [DllImport("user32.dll")] private static extern nint SetWindowsHookEx(int id, HookProc proc, nint module, uint thread);
     [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hook);

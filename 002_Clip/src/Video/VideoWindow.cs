@@ -442,7 +442,7 @@ public sealed class VideoWindow : Window
             _library.UpsertMedia(new MediaEntry(id, outPath, DateTime.Now, Path.GetFileNameWithoutExtension(outPath), "Solvivan recorder", "video", "", ""));
             LibraryChanged?.Invoke(this, EventArgs.Empty);
             _status.Text = "Saved " + Path.GetFileName(outPath);
-            new VideoWindow(outPath, _library, _openImage).Show();
+            new VideoWindow(outPath, _library, _openImage) { AiService = AiService }.Show();
         }
         catch (Exception ex) { _status.Text = ex.Message; }
         finally { IsEnabled = true; }
