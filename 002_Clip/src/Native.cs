@@ -22,6 +22,27 @@ public static class Native
         return System.Drawing.Rectangle.FromLTRB(r.L, r.T, r.R, r.B);
     }
 
+    /// A low-level mouse hook (WH_MOUSE_LL) on the calling thread, which must pump messages; it only watches:
+    /// every event goes on. The handler gets the message, the point and whether the event was injected.
+    internal sealed class MouseHook : IDisposable
+    {
+        readonly HookProc _proc;
+        nint _hook;
+        public MouseHook(Action<int, int, int, bool> onMouse)
+        {
+            _proc = (int code, nint msg, ref MSLLHOOKSTRUCT m) => { if (code >= 0) onMouse((int)msg, m.x, m.y, (m.flags & 1) != 0); return CallNextHookEx(_hook, code, msg, ref m); };
+            _hook = SetWindowsHookEx(14, _proc, GetModuleHandle(null), 0);
+        }
+        public void Dispose() { if (_hook != 0) UnhookWindowsHookEx(_hook); _hook = 0; }
+
+        [StructLayout(LayoutKind.Sequential)] struct MSLLHOOKSTRUCT { public int x, y; public uint mouseData, flags, time; public nint extra; }
+        delegate nint HookProc(int code, nint msg, ref MSLLHOOKSTRUCT m);
+        [DllImport("user32.dll", SetLastError = true)] static extern nint SetWindowsHookEx(int id, HookProc proc, nint mod, uint thread);
+        [DllImport("user32.dll")] static extern bool UnhookWindowsHookEx(nint h);
+        [DllImport("user32.dll")] static extern nint CallNextHookEx(nint h, int code, nint msg, ref MSLLHOOKSTRUCT m);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern nint GetModuleHandle(string? name);
+    }
+
     [StructLayout(LayoutKind.Sequential)] struct Rect { public int L, T, R, B; }
     [DllImport("dwmapi.dll")] static extern int DwmGetWindowAttribute(nint hwnd, int attr, out Rect value, int size);
     [DllImport("user32.dll")] static extern bool GetWindowRect(nint hwnd, out Rect r);

@@ -12,9 +12,8 @@ namespace Clip.Capture;
 public sealed class HoldGesture : IDisposable
 {
     const int Slop = 6;                                                   // pixels a still hand may wander
-    readonly HookProc _proc;
     readonly DispatcherTimer _timer = new();
-    nint _hook;
+    Native.MouseHook? _hook;
     System.Drawing.Point _press;
     DateTime _pressedAt;
 
@@ -25,34 +24,31 @@ public sealed class HoldGesture : IDisposable
 
     public HoldGesture()
     {
-        _proc = OnMouse;
         _timer.Tick += (_, _) => { _timer.Stop(); Fire(); };
     }
 
     /// <summary>Hooks on the calling thread, which must pump messages (the UI thread).</summary>
     public void Start()
     {
-        if (_hook != 0) return;
-        _hook = SetWindowsHookEx(14, _proc, GetModuleHandle(null), 0);   // WH_MOUSE_LL
+        _hook ??= new Native.MouseHook(OnMouse);
     }
 
-    nint OnMouse(int code, nint msg, ref MSLLHOOKSTRUCT m)
+    void OnMouse(int msg, int x, int y, bool injected)
     {
-        if (code >= 0 && (m.flags & 1) == 0)                              // not injected
+        if (!injected)
         {
-            switch ((int)msg)
+            switch (msg)
             {
                 case 0x201:                                              // WM_LBUTTONDOWN
-                    _press = new(m.x, m.y); _pressedAt = DateTime.Now;
+                    _press = new(x, y); _pressedAt = DateTime.Now;
                     _timer.Interval = TimeSpan.FromMilliseconds(Math.Max(300, HoldMs));
                     _timer.Start();
                     break;
                 case 0x202: _timer.Stop(); break;                         // WM_LBUTTONUP
-                case 0x200 when _timer.IsEnabled && (Math.Abs(m.x - _press.X) > Slop || Math.Abs(m.y - _press.Y) > Slop):
+                case 0x200 when _timer.IsEnabled && (Math.Abs(x - _press.X) > Slop || Math.Abs(y - _press.Y) > Slop):
                     _timer.Stop(); break;                                 // moved: a drag, not a hold
             }
         }
-        return CallNextHookEx(_hook, code, msg, ref m);
     }
 
     void Fire()
@@ -72,15 +68,9 @@ public sealed class HoldGesture : IDisposable
     public void Dispose()
     {
         _timer.Stop();
-        if (_hook != 0) { UnhookWindowsHookEx(_hook); _hook = 0; }
+        _hook?.Dispose(); _hook = null;
     }
 
-    [StructLayout(LayoutKind.Sequential)] struct MSLLHOOKSTRUCT { public int x, y; public uint mouseData, flags, time; public nint extra; }
-    delegate nint HookProc(int code, nint msg, ref MSLLHOOKSTRUCT m);
-    [DllImport("user32.dll", SetLastError = true)] static extern nint SetWindowsHookEx(int id, HookProc proc, nint mod, uint thread);
-    [DllImport("user32.dll")] static extern bool UnhookWindowsHookEx(nint h);
-    [DllImport("user32.dll")] static extern nint CallNextHookEx(nint h, int code, nint msg, ref MSLLHOOKSTRUCT m);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern nint GetModuleHandle(string? name);
     [DllImport("user32.dll")] static extern short GetAsyncKeyState(int vk);
     [DllImport("user32.dll")] static extern nint WindowFromPoint(System.Drawing.Point p);
     [DllImport("user32.dll")] static extern nint GetAncestor(nint h, uint flags);

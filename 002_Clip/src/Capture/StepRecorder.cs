@@ -26,8 +26,7 @@ public sealed class StepRecorder : IDisposable
 {
     const int Mark = 44;                                                  // side of the square drawn around the click
     readonly nint _bar;
-    readonly HookProc _proc;
-    nint _hook;
+    readonly Native.MouseHook _hook;
     Task _labels = Task.CompletedTask;
 
     public event Action<StepShot>? StepAdded;
@@ -39,8 +38,7 @@ public sealed class StepRecorder : IDisposable
     {
         _bar = barHandle;
         SetWindowDisplayAffinity(barHandle, 0x11);                        // WDA_EXCLUDEFROMCAPTURE: the bar is not in the step pictures
-        _proc = OnMouse;
-        _hook = SetWindowsHookEx(14, _proc, GetModuleHandle(null), 0);   // WH_MOUSE_LL
+        _hook = new Native.MouseHook(OnMouse);
     }
 
     /// <summary>The first screen grab of a process is slow; one thrown away now keeps the first click quick.</summary>
@@ -54,14 +52,13 @@ public sealed class StepRecorder : IDisposable
     /// <summary>Every label read that was started, or five seconds at most.</summary>
     public Task LabelsReady() => Task.WhenAny(_labels, Task.Delay(5000));
 
-    nint OnMouse(int code, nint msg, ref MSLLHOOKSTRUCT m)
+    void OnMouse(int msg, int x, int y, bool injected)
     {
-        if (code >= 0 && msg == 0x201 && GetAncestor(WindowFromPoint(new POINT { X = m.x, Y = m.y }), 2) is var root && root != _bar && root != 0)
+        if (msg == 0x201 && GetAncestor(WindowFromPoint(new POINT { X = x, Y = y }), 2) is var root && root != _bar && root != 0)
         {
-            try { Record(m.x, m.y, root); }
+            try { Record(x, y, root); }
             catch (Exception) { }   // an exception must not cross the hook's native frame: the click goes through, the step is lost
         }
-        return CallNextHookEx(_hook, code, msg, ref m);
     }
 
     void Record(int x, int y, nint root)
@@ -99,16 +96,10 @@ public sealed class StepRecorder : IDisposable
 
     public void Dispose()
     {
-        if (_hook != 0) { UnhookWindowsHookEx(_hook); _hook = 0; }
+        _hook.Dispose();
     }
 
     [StructLayout(LayoutKind.Sequential)] struct POINT { public int X, Y; }
-    [StructLayout(LayoutKind.Sequential)] struct MSLLHOOKSTRUCT { public int x, y; public uint mouseData, flags, time; public nint extra; }
-    delegate nint HookProc(int code, nint msg, ref MSLLHOOKSTRUCT m);
-    [DllImport("user32.dll", SetLastError = true)] static extern nint SetWindowsHookEx(int id, HookProc proc, nint mod, uint thread);
-    [DllImport("user32.dll")] static extern bool UnhookWindowsHookEx(nint h);
-    [DllImport("user32.dll")] static extern nint CallNextHookEx(nint h, int code, nint msg, ref MSLLHOOKSTRUCT m);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern nint GetModuleHandle(string? name);
     [DllImport("user32.dll")] static extern bool GetCursorPos(out POINT p);
     [DllImport("user32.dll")] static extern nint WindowFromPoint(POINT p);
     [DllImport("user32.dll")] static extern nint GetAncestor(nint h, uint flags);

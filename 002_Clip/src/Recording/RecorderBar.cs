@@ -48,8 +48,7 @@ public sealed class RecorderBar : Window
     private Task? _encoder;
     private AudioGraph? _graph;
     private AudioFileOutputNode? _mic;
-    private nint _hook;
-    private HookProc? _hookProc;
+    private Native.MouseHook? _hook;
     private bool _started, _done, _closable;
 
     public RecorderBar(Int32Rect area, string path, RecordFormat format, bool cameraOnly, CaptureSetup? setup)
@@ -108,7 +107,7 @@ public sealed class RecorderBar : Window
             StartScreen();
         }
         catch (Exception ex) { Toast.Show("Couldn't start recording: " + ex.Message); await FinishAsync(false); return; }
-        if (!_cameraOnly) { _hookProc = OnMouse; _hook = SetWindowsHookEx(14 /* WH_MOUSE_LL */, _hookProc, GetModuleHandle(null), 0); }
+        if (!_cameraOnly) _hook = new Native.MouseHook(OnMouse);
         _started = true;
         _graph?.Start();
         _clock.Start();
@@ -272,20 +271,18 @@ public sealed class RecorderBar : Window
         await global::Clip.Video.AutoZoom.SaveAsync(comp, _videoTmp, _path, null);
     }
 
-    private nint OnMouse(int code, nint msg, nint data)
+    private void OnMouse(int msg, int px, int py, bool injected)
     {
-        if (code >= 0 && msg is 0x201 or 0x204 && _clock.IsRunning)          // left / right button down
+        if (msg is 0x201 or 0x204 && _clock.IsRunning)                      // left / right button down
         {
-            var pt = Marshal.PtrToStructure<POINT>(data);                     // MSLLHOOKSTRUCT starts with the point
             var bar = Native.FrameBounds(Hwnd(this));
-            int x = pt.X - _area.X, y = pt.Y - _area.Y;
-            if (x >= 0 && y >= 0 && x < _area.Width && y < _area.Height && !bar.Contains(pt.X, pt.Y))
+            int x = px - _area.X, y = py - _area.Y;
+            if (x >= 0 && y >= 0 && x < _area.Width && y < _area.Height && !bar.Contains(px, py))
                 Clicks.Add(new RecordedClick(_clock.Elapsed.TotalSeconds, x, y));
         }
-        return CallNextHookEx(_hook, code, msg, data);
     }
 
-    private void Unhook() { if (_hook != 0) UnhookWindowsHookEx(_hook); _hook = 0; }
+    private void Unhook() { _hook?.Dispose(); _hook = null; }
 
     /// Centred above the area, else below it, else inside its bottom edge (the bar is left out of the capture).
     private void Place()
@@ -316,17 +313,12 @@ public sealed class RecorderBar : Window
     private static nint Hwnd(Window w) => new WindowInteropHelper(w).Handle;
     private static string Temp(string ext) => Path.Combine(Path.GetTempPath(), "prap-" + Guid.NewGuid().ToString("N") + ext);
 
-    private delegate nint HookProc(int code, nint wParam, nint lParam);
     [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X, Y; }
     [StructLayout(LayoutKind.Sequential)] private struct CURSORINFO { public int cbSize, flags; public nint hCursor; public int x, y; }
     [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
     [DllImport("user32.dll")] private static extern int GetWindowLong(nint hwnd, int index);
     [DllImport("user32.dll")] private static extern int SetWindowLong(nint hwnd, int index, int value);
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll")] private static extern nint SetWindowsHookEx(int id, HookProc proc, nint module, uint thread);
-    [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(nint hook);
-    [DllImport("user32.dll")] private static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandle(string? name);
     [DllImport("user32.dll")] private static extern nint MonitorFromPoint(POINT pt, uint flags);
     [DllImport("user32.dll")] private static extern bool GetCursorInfo(ref CURSORINFO info);
     [DllImport("user32.dll")] private static extern bool DrawIconEx(nint dc, int x, int y, nint icon, int w, int h, int step, nint brush, int flags);
