@@ -34,7 +34,6 @@ public partial class App : Application
         var args = e.Args;
         if (args.Contains("--register-search")) { Shutdown(RegisterSearch() ? 0 : 1); return; }
         L.Install();
-        DispatcherUnhandledException += (_, x) => { x.Handled = true; Prompt.Error(null, x.Exception.Message); };
 
         if (Array.IndexOf(args, "--selftest") is >= 0 and var at)
         {

@@ -129,8 +129,8 @@ public static class L
         ["Record camera"] = ("Kamera aufnehmen", "Enregistrer la caméra", "Grabar cámara"),
         ["Time-lapse capture"] = ("Zeitraffer-Aufnahme", "Capture en accéléré", "Captura a intervalos"),
         ["Capture exact size"] = ("Exakte Größe aufnehmen", "Capturer une taille exacte", "Capturar tamaño exacto"),
-        ["Ask Solvivan (offline AI)…"] = ("Solvivan fragen (KI)…", "Demander à Solvivan (IA)…", "Preguntar a Solvivan (IA)…"),
-        ["Solvivan Text (notes)"] = ("Solvivan Text (Notizen)", "Solvivan Texte (notes)", "Solvivan Texto (notas)"),
+        ["Ask Prap (offline AI)…"] = ("Solvivan fragen (KI)…", "Demander à Solvivan (IA)…", "Preguntar a Solvivan (IA)…"),
+        ["Prap Text (notes)"] = ("Solvivan Text (Notizen)", "Solvivan Texte (notes)", "Solvivan Texto (notas)"),
         ["Open library"] = ("Bibliothek öffnen", "Ouvrir la bibliothèque", "Abrir biblioteca"),
 
         // ── QUICK CAPTURE AND TRIM ──────────────────────────────────────────
