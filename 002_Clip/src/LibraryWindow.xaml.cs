@@ -506,12 +506,7 @@ public partial class LibraryWindow : Window
             try
             {
                 var doc = ClipFile.Load(item.Path);
-                var d = await _svc.Ai.DescribeAsync(doc);
-                doc.Meta.Ai.Title = d.Title;
-                doc.Meta.Ai.Caption = d.Caption;
-                doc.Meta.Ai.Entities = d.Entities;
-                doc.Meta.Ai.GeneratedAt = DateTime.Now;
-                doc.Meta.Tags = doc.Meta.Tags.Concat(d.Tags).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                (await _svc.Ai.DescribeAsync(doc)).ApplyTo(doc.Meta);
                 ClipFile.Save(doc, item.Path);
                 Library.Upsert(doc);
             }

@@ -33,6 +33,14 @@ public sealed class Description
     public string Caption { get; set; } = "";
     public List<string> Entities { get; set; } = [];
     public List<string> Tags { get; set; } = [];
+
+    /// Writes it into a capture's meta: the AI fields (the title only where none is kept), its tags added to those there.
+    public void ApplyTo(ClipMeta m, bool keepTitle = false)
+    {
+        if (!keepTitle || string.IsNullOrWhiteSpace(m.Ai.Title)) m.Ai.Title = Title;
+        m.Ai.Caption = Caption; m.Ai.Entities = Entities; m.Ai.GeneratedAt = DateTime.Now;
+        m.Tags = m.Tags.Concat(Tags).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+    }
 }
 
 public static class AiRouter

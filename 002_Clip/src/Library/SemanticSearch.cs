@@ -25,12 +25,7 @@ public sealed class SemanticSearch(ClipLibrary library)
             try { doc = ClipFile.Load(item.Path); }
             catch (Exception ex) when (ex is IOException or InvalidDataException or NotSupportedException or UnauthorizedAccessException
                                        or System.Text.Json.JsonException) { continue; }   // unreadable file: it can't be described
-            var d = await ai.DescribeAsync(doc);
-            if (string.IsNullOrWhiteSpace(doc.Meta.Ai.Title)) doc.Meta.Ai.Title = d.Title;
-            doc.Meta.Ai.Caption = d.Caption;
-            doc.Meta.Ai.Entities = d.Entities;
-            doc.Meta.Ai.GeneratedAt = DateTime.Now;
-            doc.Meta.Tags = doc.Meta.Tags.Concat(d.Tags).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            (await ai.DescribeAsync(doc)).ApplyTo(doc.Meta, keepTitle: true);
             ClipFile.Save(doc, item.Path);
             library.Upsert(doc);
         }
